@@ -4,6 +4,7 @@ using System.Linq;
 
 namespace NORREDOR.Economy.Continuity{
     [Serializable]public sealed class ArcadeContinuityInventoryDisplay{
+        public const string StateSessionRefreshRequired="session_refresh_required",StateTemporarilyUnavailable="temporarily_unavailable";
         public string State,Title,Detail;
         public long SolarPlasmaUnits;public long ProjectionVersion;
         public bool IsAvailable;public bool IsRealTokenBacked;public bool IsSimulationOnly=true;

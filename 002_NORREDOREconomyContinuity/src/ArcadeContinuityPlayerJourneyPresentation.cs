@@ -9,6 +9,7 @@ namespace NORREDOR.Economy.Continuity{
         public bool SimulationOnly=true;public bool RealTokenMovement;
     }
     public static class ArcadeContinuityPlayerJourneyPresentation{
+        public const string StageReadyToContribute="ready_to_contribute",StageCommunityContributionRecorded="community_contribution_recorded",StageCommunityGoalComplete="community_goal_complete";
         /// <summary>
         /// Maps the server journey stage to display text and step counts; a null status falls back
         /// to the first stage and to inventory or default simulation flags.

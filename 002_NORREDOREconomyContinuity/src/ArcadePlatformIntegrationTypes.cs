@@ -42,6 +42,22 @@ namespace NORREDOR.Economy.Continuity
     }
 
     [Serializable]
+    public sealed class ArcadePlatformRewardGrant
+    {
+        public string PoolId;
+        public string AssetId;
+        public string Symbol;
+        public string CommodityRole;
+        public long Units;
+    }
+
+    public enum ArcadeContinuityConnectionProfile
+    {
+        PublicTeltavoAccount,
+        LocalLoopback
+    }
+
+    [Serializable]
     public sealed class ArcadePlatformRewardApplicationRequest
     {
         public string ContractName;

@@ -417,7 +417,7 @@ namespace NORREDOR.DOTS.Playable
             {
                 // The node is hidden only when the authority accepts. A refused gather leaves it
                 // in place to be tried again.
-                if (authority.Gather(NextRequestId(), gatherable.Id, gatherable.Kind, gatherable.Amount) == RealmCommunityIntentStatus.Accepted)
+                if (authority.Gather(NextRequestId(), gatherable.Id, gatherable.Kind, gatherable.Amount) == RealmCommunityDecisionCode.Accepted)
                 {
                     gatherable.Collected = true;
                     gatherable.Root.gameObject.SetActive(false);

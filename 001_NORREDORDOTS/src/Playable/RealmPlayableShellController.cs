@@ -81,7 +81,7 @@ namespace NORREDOR.DOTS.Playable
         private float cameraYaw;
         private float cameraPitch = 12f;
         private float cameraModeBlend;
-        private RealmCameraMode cameraMode = RealmCameraMode.ThirdPerson;
+        private RealmCameraMode cameraMode = RealmCameraMode.TightThirdPerson;
         private RealmCombatFeedbackPresenter feedbackPresenter;
         private RealmPlayerCombatState playerCombatState;
         private Camera viewCamera;
@@ -721,10 +721,10 @@ namespace NORREDOR.DOTS.Playable
             // The authority time is passed as the shot time, so in smoke mode the cadence check
             // sees frame-derived time.
             var result = combatAuthority.Submit(new RealmFireRequest(
-                matchId: 1, requestSequence: fireSequence, clientTick: clientTick,
-                targetId: combatAuthority.Target.TargetId, userTime: CurrentAuthorityTime(),
-                origin: origin, direction: direction, shooterPosition: player.position,
-                targetPosition: targetPosition, targetUserEligible: false));
+                playerId: 1, sequence: fireSequence, clientTick: clientTick,
+                targetId: combatAuthority.Target.TargetId, authorityTimeSeconds: CurrentAuthorityTime(),
+                origin: origin, direction: direction, playerReferencePosition: player.position,
+                targetPosition: targetPosition, obstructed: false));
             ApplyCombatResult(result);
         }
 
