@@ -34,16 +34,18 @@ namespace UnityEngine
         {
             get
             {
-                // Rows 1 and the z column of the rotation matrix Ry * Rx * Rz.
+                // Row 1 and column 2 of the rotation matrix Ry * Rx * Rz.
                 float m12 = 2f * (y * z - w * x);
                 float m10 = 2f * (x * y + w * z);
                 float m11 = 1f - 2f * (x * x + z * z);
                 float m02 = 2f * (x * z + w * y);
                 float m22 = 1f - 2f * (x * x + y * y);
-                float pitch = MathF.Asin(Mathf.Clamp(-m12, -1f, 1f));
+                // cos(pitch) is the length of (m02, m22), which keeps the pitch exact near +-90.
+                float pitchCosine = MathF.Sqrt(m02 * m02 + m22 * m22);
+                float pitch = MathF.Atan2(-m12, pitchCosine);
                 float yaw;
                 float roll;
-                if (MathF.Abs(m12) < 0.99999f)
+                if (pitchCosine > 1e-4f)
                 {
                     yaw = MathF.Atan2(m02, m22);
                     roll = MathF.Atan2(m10, m11);
@@ -64,7 +66,9 @@ namespace UnityEngine
         {
             float degrees = radians * (180f / MathF.PI);
             degrees %= 360f;
-            return degrees < 0f ? degrees + 360f : degrees;
+            degrees = degrees < 0f ? degrees + 360f : degrees;
+            // A tiny negative angle rounds up to 360, which is 0.
+            return degrees >= 360f ? 0f : degrees;
         }
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
