@@ -22,6 +22,8 @@ namespace UnityEngine
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
 
+        public static Color operator *(Color c, float s) => new Color(c.r * s, c.g * s, c.b * s, c.a * s);
+
         /// <summary>Component-wise linear interpolation with t clamped to [0, 1].</summary>
         public static Color Lerp(Color a, Color b, float t)
         {
