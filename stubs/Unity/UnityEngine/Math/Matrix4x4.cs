@@ -10,21 +10,6 @@ namespace UnityEngine
 
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
-        /// <summary>Scales a point, then rotates it, then moves it by position.</summary>
-        public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale)
-        {
-            Vector3 x = rotation * new Vector3(scale.x, 0f, 0f);
-            Vector3 y = rotation * new Vector3(0f, scale.y, 0f);
-            Vector3 z = rotation * new Vector3(0f, 0f, scale.z);
-            return new Matrix4x4
-            {
-                m00 = x.x, m01 = y.x, m02 = z.x, m03 = position.x,
-                m10 = x.y, m11 = y.y, m12 = z.y, m13 = position.y,
-                m20 = x.z, m21 = y.z, m22 = z.z, m23 = position.z,
-                m33 = 1f
-            };
-        }
-
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
             float[] left = a.ToArray();
