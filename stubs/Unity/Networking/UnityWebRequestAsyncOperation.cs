@@ -1,0 +1,16 @@
+// Stand-in for UnityEngine.Networking.UnityWebRequestAsyncOperation: the AsyncOperation a
+// coroutine yields on; it is done once the request's response has been read.
+namespace UnityEngine.Networking
+{
+    public sealed class UnityWebRequestAsyncOperation : AsyncOperation
+    {
+        internal UnityWebRequestAsyncOperation(UnityWebRequest request)
+        {
+            this.request = request;
+        }
+
+        private readonly UnityWebRequest request;
+
+        public override bool isDone => request.isDone;
+    }
+}
