@@ -98,10 +98,10 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
         /// <summary>Every text that the last completed frame's OnGUI drew, in order.</summary>
-        public static IReadOnlyList<string> LastFrameTexts { get; private set; } = Array.Empty<string>();
+        internal static IReadOnlyList<string> LastFrameTexts { get; private set; } = Array.Empty<string>();
 
         /// <summary>The next enabled GUILayout.Button whose label starts with this text returns true once.</summary>
-        public static void Click(string labelStart) => pendingClick = labelStart;
+        internal static void Click(string labelStart) => pendingClick = labelStart;
 
         public static void Label(Rect position, string text) => Record(text);
         public static void Label(Rect position, string text, GUIStyle style) => Record(text);

@@ -77,7 +77,7 @@ namespace UnityEngine
     public static class Application
     {
         /// <summary>Environment variable that moves the persistent data path (tests keep PlayerPrefs apart this way).</summary>
-        public const string PersistentDataPathVariable = "REALM_PERSISTENT_DATA_PATH";
+        internal const string PersistentDataPathVariable = "REALM_PERSISTENT_DATA_PATH";
 
         public static bool isPlaying => true;
         public static bool runInBackground { get; set; }
@@ -86,7 +86,7 @@ namespace UnityEngine
         public static string version => Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "0.0";
 
         /// <summary>Set by Quit: the player stops after the current frame and exits with this code.</summary>
-        public static int? quitCode { get; private set; }
+        internal static int? quitCode { get; private set; }
 
         public static RuntimePlatform platform =>
             RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer :
