@@ -18,6 +18,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> All = new List<GameObject>();
         internal readonly List<Component> Components = new List<Component>();
         private bool activeSelfValue = true;
+        internal bool Destroying;
 
         public GameObject(string name)
         {
@@ -102,7 +103,8 @@ namespace UnityEngine
 
         internal override void DestroyNow()
         {
-            if (this == null) return;
+            if (this == null || Destroying) return;
+            Destroying = true;
             foreach (Transform child in transform.Children.ToArray()) child.gameObject.DestroyNow();
             for (int i = Components.Count - 1; i >= 0; i--) Components[i].DestroyNow();
             transform.SetParent(null, false);
@@ -127,7 +129,7 @@ namespace UnityEngine
 
         internal override void DestroyNow()
         {
-            if (this is Transform) throw new InvalidOperationException("A Transform is destroyed with its GameObject.");
+            if (this is Transform && !gameObject.Destroying) throw new InvalidOperationException("A Transform is destroyed with its GameObject.");
             gameObject.Components.Remove(this);
             base.DestroyNow();
         }
