@@ -47,7 +47,7 @@ namespace Realm.Tests
             Assert.Equal(Code.RejectedCadence, authority.Submit(Shot(2, 2, 10.29d)).Code);
             // The refused shot did not move the clock: 0.3 s after the first shot passes.
             Assert.Equal(Code.AcceptedHit, authority.Submit(Shot(3, 3, 10.3d)).Code);
-            RealmFireResult miss = authority.Submit(Shot(4, 4, 10.6d, direction: Vector3.back));
+            RealmFireResult miss = authority.Submit(Shot(4, 4, 10.6d, direction: new Vector3(0f, 0f, -1f)));
             Assert.Equal(Code.AcceptedMiss, miss.Code);
             Assert.True(miss.Accepted);
             Assert.Equal(60, miss.Target.CurrentHealth);
