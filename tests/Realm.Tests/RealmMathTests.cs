@@ -8,7 +8,7 @@ using Locomotion = NORREDOR.DOTS.Playable.RealmLocomotionMath;
 
 namespace Realm.Tests
 {
-    public class PlayableMathTests
+    public class RealmMathTests
     {
         [Fact]
         public void JumpVelocityFollowsTwoGhWithFlooredInputs()
