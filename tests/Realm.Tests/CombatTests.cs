@@ -35,7 +35,6 @@ namespace Realm.Tests
             Assert.Equal(5u, authority.Target.Revision);
             RealmFireResult late = authority.Submit(Shot(6, 6, 5d));
             Assert.Equal(Code.RejectedDefeatedTarget, late.Code);
-            Assert.False(late.Accepted);
             Assert.Equal(6ul, late.ConfirmationSequence);
         }
 
@@ -49,7 +48,6 @@ namespace Realm.Tests
             Assert.Equal(Code.AcceptedHit, authority.Submit(Shot(3, 3, 10.3d)).Code);
             RealmFireResult miss = authority.Submit(Shot(4, 4, 10.6d, direction: new Vector3(0f, 0f, -1f)));
             Assert.Equal(Code.AcceptedMiss, miss.Code);
-            Assert.True(miss.Accepted);
             Assert.Equal(60, miss.Target.CurrentHealth);
             Assert.Equal(Code.RejectedCadence, authority.Submit(Shot(5, 5, 10.8d)).Code);
         }

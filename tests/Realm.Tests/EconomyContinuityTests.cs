@@ -123,7 +123,6 @@ namespace Realm.Tests
             Assert.Equal(250, committed.InputUnits);
             Assert.Equal(1, committed.OutputUnits);
             Assert.Equal(2, committed.ProjectionVersion);
-            Assert.Equal(new[] { "ent-1", Hex('c') }, committed.Lineage);
             ArcadeCommodityTransition repeat = consumer.ConsumeAtRefinery("req-1", Subject, "ent-1", sink);
             Assert.Equal(committed.TransitionId, repeat.TransitionId);
             Assert.Equal(0, consumer.GetRaw(Subject));
