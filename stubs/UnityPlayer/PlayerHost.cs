@@ -20,6 +20,7 @@ namespace UnityPlayer
         public const string PersistentDataPathVariable = Application.PersistentDataPathVariable;
         private const double PacedFrameSeconds = 1d / 60d;
         private readonly Dictionary<ButtonControl, int> held = new Dictionary<ButtonControl, int>();
+        private readonly HashSet<ButtonControl> releaseFirst = new HashSet<ButtonControl>();
         private readonly double fixedFrameSeconds;
         private readonly TextWriter output;
         private readonly Stopwatch clock = new Stopwatch();
@@ -75,15 +76,22 @@ namespace UnityPlayer
             {
                 case "wait": RunFrames(Count(parts, 1)); break;
                 case "hold": held[Key(parts)] = Count(parts, 2); break;
-                case "press": held[Key(parts)] = 1; break;
+                case "press": Press(Key(parts)); break;
                 case "look": look = new Vector2(Number(parts, 1), Number(parts, 2)); break;
                 case "aim": held[Mouse.current.rightButton] = Count(parts, 1); break;
-                case "fire": held[Mouse.current.leftButton] = 1; break;
+                case "fire": Press(Mouse.current.leftButton); break;
                 case "button": GUI.Click(line.Trim().Substring(6).Trim()); break;
                 case "screen": foreach (string text in Screen) output.WriteLine(text); break;
                 case "quit": Application.Quit(0); break;
                 default: throw new FormatException("Unknown command '" + parts[0] + "'.");
             }
+        }
+
+        /// <summary>A key still down from the last frame is released and pressed again before the next frame.</summary>
+        private void Press(ButtonControl control)
+        {
+            held[control] = 1;
+            if (control.isPressed) releaseFirst.Add(control);
         }
 
         /// <summary>Runs frames until count have passed or the game quits.</summary>
@@ -108,7 +116,8 @@ namespace UnityPlayer
             foreach (ButtonControl control in new List<ButtonControl>(held.Keys))
             {
                 int left = held[control];
-                control.Set(left > 0);
+                if (releaseFirst.Remove(control)) control.Repress();
+                else control.Set(left > 0);
                 if (left > 0) held[control] = left - 1;
                 else held.Remove(control);
             }

@@ -31,6 +31,9 @@ namespace Realm.Tests
         public Transform Player => GameObject.Find("Realm Explorer").transform;
         public RealmPlayableShellController Shell => GameObject.Find("Realm Playable Shell").GetComponent<RealmPlayableShellController>();
 
+        /// <summary>Asserts that the last frame drew a text containing this one.</summary>
+        public void Shows(string text) => Assert.True(Text.Contains(text), "'" + text + "' is not on the screen:\n" + Text);
+
         public void Do(params string[] commands) => Host.Run(commands);
 
         public bool Until(string text, int maximumFrames)

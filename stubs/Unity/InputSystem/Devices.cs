@@ -21,6 +21,13 @@ namespace UnityEngine.InputSystem.Controls
 
         internal void Set(bool pressed) => down = pressed;
 
+        /// <summary>Released and pressed again between two frames: this frame sees a new press.</summary>
+        internal void Repress()
+        {
+            down = true;
+            downLastFrame = false;
+        }
+
         /// <summary>Called at the end of each frame: this frame's state becomes the previous one.</summary>
         internal static void EndFrame()
         {
