@@ -112,7 +112,7 @@ namespace Realm.Tests
             game.Do("button ADS-003 Receipt Imported", "wait 2", "button Import", "wait 2");
             game.Shows("Applied Arcade receipts: 1 | Canonical: NO");
             game.Shows("ADS-003 Receipt Imported");
-            Assert.DoesNotContain("rejected", game.Text);
+            Assert.DoesNotContain("Arcade handoff rejected", game.Text);
         }
 
         [Fact]

@@ -45,8 +45,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static double unscaledTimeAsDouble { get; private set; }
         public static float unscaledTime => (float)unscaledTimeAsDouble;
-        public static float deltaTime => unscaledDeltaTime * timeScale;
-        public static float timeScale { get; set; } = 1f;
         public static double realtimeSinceStartupAsDouble => unscaledTimeAsDouble;
         public static float realtimeSinceStartup => (float)unscaledTimeAsDouble;
 
@@ -62,7 +60,6 @@ namespace UnityEngine
             frameCount = 0;
             unscaledDeltaTime = 0f;
             unscaledTimeAsDouble = 0d;
-            timeScale = 1f;
         }
     }
 
