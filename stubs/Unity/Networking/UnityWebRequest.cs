@@ -19,7 +19,6 @@ namespace UnityEngine.Networking
             ProtocolError
         }
 
-        public const string kHttpVerbGET = "GET";
         public const string kHttpVerbPOST = "POST";
 
         // Redirects are never followed automatically; the proxy is skipped so loopback stays local.
@@ -49,7 +48,7 @@ namespace UnityEngine.Networking
 
         public static UnityWebRequest Get(string uri)
         {
-            return new UnityWebRequest(uri, kHttpVerbGET) { downloadHandler = new DownloadHandlerBuffer() };
+            return new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerBuffer() };
         }
 
         public static string EscapeURL(string s)

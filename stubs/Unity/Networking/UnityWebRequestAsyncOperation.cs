@@ -4,12 +4,12 @@ namespace UnityEngine.Networking
 {
     public sealed class UnityWebRequestAsyncOperation : AsyncOperation
     {
+        private readonly UnityWebRequest request;
+
         internal UnityWebRequestAsyncOperation(UnityWebRequest request)
         {
             this.request = request;
         }
-
-        private readonly UnityWebRequest request;
 
         public override bool isDone => request.isDone;
     }
