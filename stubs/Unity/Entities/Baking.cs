@@ -20,13 +20,9 @@ namespace Unity.Entities
 
         public abstract void Bake(TAuthoring authoring);
 
-        /// <summary>The entity of the authoring's GameObject, created on first use.</summary>
+        /// <summary>The entity of the authoring's GameObject (no transform), created on first use.</summary>
         public Entity GetEntity(TransformUsageFlags flags)
         {
-            if (flags != TransformUsageFlags.None)
-            {
-                throw new NotSupportedException("Only TransformUsageFlags.None is baked.");
-            }
             if (!entities.TryGetValue(authoring.gameObject, out Entity entity))
             {
                 entity = world.EntityManager.CreateEntity();

@@ -6,10 +6,7 @@ namespace Unity.Collections
 {
     public enum Allocator
     {
-        None,
-        Temp,
-        TempJob,
-        Persistent
+        Temp
     }
 
     public struct NativeArray<T> : IDisposable where T : struct

@@ -19,13 +19,9 @@ namespace Unity.Entities
 
     public interface ISystem
     {
-        void OnCreate(ref SystemState state)
-        {
-        }
+        void OnCreate(ref SystemState state);
 
-        void OnUpdate(ref SystemState state)
-        {
-        }
+        void OnUpdate(ref SystemState state);
     }
 
     public interface IJobEntity
@@ -65,8 +61,7 @@ namespace Unity.Entities
     [Flags]
     public enum TransformUsageFlags
     {
-        None = 0,
-        Dynamic = 1
+        None = 0
     }
 
     [AttributeUsage(AttributeTargets.Struct | AttributeTargets.Class)]
@@ -154,7 +149,7 @@ namespace Unity.Entities
         public readonly double ElapsedTime;
         public readonly float DeltaTime;
 
-        public TimeData(double elapsedTime, float deltaTime)
+        internal TimeData(double elapsedTime, float deltaTime)
         {
             ElapsedTime = elapsedTime;
             DeltaTime = deltaTime;

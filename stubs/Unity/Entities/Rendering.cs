@@ -10,22 +10,17 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off,
-        On,
-        TwoSided,
-        ShadowsOnly
+        On
     }
 
     public enum LightProbeUsage
     {
-        Off,
-        BlendProbes
+        Off
     }
 
     public enum MotionVectorGenerationMode
     {
-        Camera,
-        Object,
-        ForceNoMotion
+        Camera
     }
 }
 
