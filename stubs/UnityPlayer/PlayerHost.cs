@@ -1,6 +1,6 @@
 // Stand-in for the Unity player's main loop: loads the launcher's scene, bakes its authoring
 // components into the default world, runs frames (Start, Update, the world's systems, OnGUI,
-// end-of-frame destruction) and applies the typed commands of DESIGN.md.
+// end-of-frame destruction) and applies the typed commands that README.md lists.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -185,9 +185,9 @@ namespace NORREDOR.DOTS.Realm
             {
                 // The first argument that has this prefix and parses as an integer wins. Arguments
                 // that fail to parse are skipped, and later ones are still checked.
-                if (args[index].StartsWith("-nanores-dots-tier=",
+                if (args[index].StartsWith("-teltavo-dots-tier=",
                         System.StringComparison.OrdinalIgnoreCase) &&
-                    int.TryParse(args[index].Substring("-nanores-dots-tier=".Length), out int value))
+                    int.TryParse(args[index].Substring("-teltavo-dots-tier=".Length), out int value))
                 {
                     return math.clamp(value, 1, 100000);
                 }

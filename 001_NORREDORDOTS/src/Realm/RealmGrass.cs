@@ -180,8 +180,7 @@ namespace NORREDOR.DOTS.Realm
             Entity entity = query.GetSingletonEntity();
             RealmPopulationStats stats = query.GetSingleton<RealmPopulationStats>();
             // When the spawned population differs from the requested tier, the excess is destroyed
-            // and the stats are rewritten. Trimming only removes entities, so a smaller spawn
-            // stays short of the tier while Total still reports it.
+            // and the stats are rewritten.
             if (stats.Total != tier)
             {
                 // Pending jobs may still touch these entities, so they must finish before any
