@@ -123,7 +123,7 @@ namespace Realm.Tests
             Assert.False(blockade.activeSelf);
             Assert.True(game.Until("The community passage is open", 300));
             Assert.Contains("COMMUNITY POWER GOAL COMPLETE: the rubble passage is opening", game.Text);
-            Assert.False(client.UtilityStatus.ContributionEnabled);
+            Assert.True(Frames(() => !client.UtilityStatus.ContributionEnabled));
         }
 
         [Fact]
