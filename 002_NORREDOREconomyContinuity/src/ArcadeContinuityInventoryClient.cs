@@ -377,9 +377,10 @@ namespace NORREDOR.Economy.Continuity
         {
             // Pairing data is always cleared on disable. Tickets and realm admission are dropped
             // only on the public account profile; local tickets survive a disable and enable
-            // cycle.
+            // cycle. Disabling also stops a pending contribution, so a later one may start.
             StopActiveRoutine();
             ClearPairingSecrets();
+            contributionInFlight = false;
             if (IsPublicAccountProfile)
             {
                 localInventoryReadTicket = string.Empty;

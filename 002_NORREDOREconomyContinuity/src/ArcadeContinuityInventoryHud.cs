@@ -40,13 +40,12 @@ namespace NORREDOR.Economy.Continuity
             }
             if (Input.GetKeyDown(KeyCode.C) && client != null)
             {
-                // This build passes the journey error code alone, with no fallback to
-                // LastErrorCode.
                 var journey = ArcadeContinuityPlayerJourneyPresentation.Build(
                     client.PlayerJourneyStatus,
                     client.CurrentDisplay,
                     client.PairingState,
-                    client.PlayerJourneyErrorCode);
+                    string.IsNullOrWhiteSpace(client.PlayerJourneyErrorCode)
+                        ? client.LastErrorCode : client.PlayerJourneyErrorCode);
                 // The fixed 50 units match the "PRESS C TO CONTRIBUTE 50" hint. The key works
                 // whenever CanContribute is true, even when that hint is hidden.
                 if (journey.CanContribute) { client.ContributeSolarPlasma(50L); }

@@ -30,6 +30,7 @@ namespace NORREDOR.Economy.Continuity
         private readonly Dictionary<string, long> versionBySubject = new Dictionary<string, long>();
         private readonly HashSet<string> frozenSubjects = new HashSet<string>();
         private readonly HashSet<string> consumedEntitlements = new HashSet<string>();
+        private readonly HashSet<string> compensatedEntitlements = new HashSet<string>();
 
         /// <summary>
         /// integrityVerifier is required and decides the last validation step. utcNow is injectable
@@ -100,9 +101,9 @@ namespace NORREDOR.Economy.Continuity
             if (transitions.TryGetValue(requestId, out ArcadeCommodityTransition prior)) return CloneTransition(prior);
             if (frozenSubjects.Contains(subjectRef)) return BuildTransition(requestId, subjectRef, entitlementId, sinkId, "held", "SUBJECT_HELD");
             if (sinkId != SinkId) return BuildTransition(requestId, subjectRef, entitlementId, sinkId, "denied", "SINK_DENIED");
-            // The receipt only has to exist. It is not checked to belong to subjectRef, and one
-            // entitlement may back several refinements as long as raw suffices.
-            if (!receipts.ContainsKey(ReceiptKey(entitlementId))) return BuildTransition(requestId, subjectRef, entitlementId, sinkId, "denied", "RECEIPT_REQUIRED");
+            // The receipt must exist and belong to subjectRef; one entitlement may back several
+            // refinements as long as raw suffices.
+            if (!receipts.TryGetValue(ReceiptKey(entitlementId), out ArcadeCommodityReceipt receipt) || receipt.SubjectRef != subjectRef) return BuildTransition(requestId, subjectRef, entitlementId, sinkId, "denied", "RECEIPT_REQUIRED");
             if (GetRaw(subjectRef) < AwardUnits) return BuildTransition(requestId, subjectRef, entitlementId, sinkId, "denied", "INSUFFICIENT_RAW_COMMODITY");
 
             rawBySubject[subjectRef] = GetRaw(subjectRef) - AwardUnits;
@@ -144,6 +145,9 @@ namespace NORREDOR.Economy.Continuity
                 frozenSubjects.Add(receipt.SubjectRef);
                 return "CORRECTION_CONFLICT";
             }
+            // A grant is reversed once: calling Correct again reports it compensated and takes no
+            // more raw.
+            if (compensatedEntitlements.Contains(entitlementId)) return "COMPENSATED";
             // The balance check also catches raw spent through a different entitlement. Without it
             // the balance could go negative.
             if (consumedEntitlements.Contains(entitlementId) || GetRaw(receipt.SubjectRef) < AwardUnits)
@@ -152,18 +156,22 @@ namespace NORREDOR.Economy.Continuity
                 return "CORRECTION_HELD_AFTER_CONSUMPTION";
             }
             // The receipt stays stored, so resending the same entitlement comes back as a
-            // duplicate and is not re-credited. Calling Correct again subtracts once more if raw
-            // still allows it.
+            // duplicate and is not re-credited.
+            compensatedEntitlements.Add(entitlementId);
             rawBySubject[receipt.SubjectRef] = GetRaw(receipt.SubjectRef) - AwardUnits;
             NextVersion(receipt.SubjectRef);
             return "COMPENSATED";
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public int GetRaw(string subjectRef) => subjectRef != null && rawBySubject.TryGetValue(subjectRef, out int value) ? value : 0;
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public int GetRefined(string subjectRef) => subjectRef != null && refinedBySubject.TryGetValue(subjectRef, out int value) ? value : 0;
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public long GetVersion(string subjectRef) => subjectRef != null && versionBySubject.TryGetValue(subjectRef, out long value) ? value : 0;
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool IsFrozen(string subjectRef) => subjectRef != null && frozenSubjects.Contains(subjectRef);
-        public int ReceiptCount => receipts.Count;
+        public int ReceiptCount { [MethodImpl(MethodImplOptions.Synchronized)] get => receipts.Count; }
 
         /// <summary>
         /// Checks run in order and the first failure wins. The frozen check precedes the verifier,

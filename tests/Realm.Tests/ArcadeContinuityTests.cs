@@ -94,6 +94,13 @@ namespace Realm.Tests
             Assert.Equal(first.ReceiptId, repeated.GetProperty("receiptId").GetString());
             client.RefreshNow();
             Assert.True(Frames(() => client.UtilityStatus.AvailableUnits == 150 && client.UtilityStatus.PlayerContributedUnits == 100));
+
+            // Deactivated while a contribution is pending, the client contributes again once back.
+            client.ContributeSolarPlasma(50);
+            client.gameObject.SetActive(false);
+            client.gameObject.SetActive(true);
+            client.ContributeSolarPlasma(50);
+            Assert.True(Frames(() => receipts.Count == 3));
         }
 
         [Fact]

@@ -135,6 +135,15 @@ namespace Realm.Tests
             consumer.Receive(Grant("ent-2"));
             Assert.Equal("committed", consumer.ConsumeAtRefinery("req-2", Subject, "ent-2", sink).Status);
             Assert.Equal(2, consumer.GetRefined(Subject));
+            // Another subject with raw of its own cannot refine through this subject's receipt.
+            string other = "subj_" + Hex('f');
+            consumer.BindCharacter(other, "char-2");
+            ArcadeCommodityEntitlement grant = Grant("ent-3");
+            grant.SubjectRef = other;
+            grant.CharacterRef = "char-2";
+            consumer.Receive(grant);
+            Assert.Equal("RECEIPT_REQUIRED", consumer.ConsumeAtRefinery("req-3", other, "ent-2", sink).ReasonCode);
+            Assert.Equal(250, consumer.GetRaw(other));
         }
 
         [Fact]
@@ -150,6 +159,11 @@ namespace Realm.Tests
             Assert.Equal(0, consumer.GetRaw(Subject));
             Assert.Equal("CORRECTION_CONFLICT", consumer.Correct("ent-1", Hex('e')));
             Assert.True(consumer.IsFrozen(Subject));
+            // Correcting the same grant again takes nothing that another grant paid for.
+            Consumer twice = ConsumerWith("ent-1", "ent-2");
+            Assert.Equal("COMPENSATED", twice.Correct("ent-1", Hex('c')));
+            Assert.Equal("COMPENSATED", twice.Correct("ent-1", Hex('c')));
+            Assert.Equal(250, twice.GetRaw(Subject));
         }
 
         [Fact]
