@@ -172,6 +172,12 @@ namespace Realm.Tests
             game = new Game("playable", data);
             game.Do("wait 1");
             Assert.Equal(Quaternion.Euler(-105f, 0f, 0f).x, GameObject.Find("Waterfall Cache Lid").transform.localRotation.x, 3);
+            // A chest added at runtime, then configured, reads the state under its own ID.
+            var cache = new GameObject("Runtime Cache").AddComponent<RealmLocalTreasureChest>();
+            Transform cacheLid = new GameObject("Runtime Cache Lid").transform;
+            cache.Configure(cacheLid, "enclave-cave-002", "Cave Echo");
+            game.Do("wait 1");
+            Assert.Equal(0f, cacheLid.localRotation.x, 3);
             game = new Game("playable");
             game.Do("wait 1");
             Assert.Equal(0f, GameObject.Find("Waterfall Cache Lid").transform.localRotation.x, 3);

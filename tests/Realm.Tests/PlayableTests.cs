@@ -131,6 +131,16 @@ namespace Realm.Tests
             Assert.Equal(1, game.Host.ExitCode);
             string failure = File.ReadAllText(Path.Combine(data, "teltavo-mmo-dots-profile.json"));
             Assert.Contains("MMO DOTS population was not ready after 1200 frames.", failure);
+
+            // Stats with no spawned population are not taken for the tier either.
+            game = new Game("profile");
+            EntityManager world = World.DefaultGameObjectInjectionWorld.EntityManager;
+            using (var pending = world.CreateEntityQuery(ComponentType.ReadOnly<RealmBootstrapPending>()))
+            {
+                world.RemoveComponent<RealmBootstrapPending>(pending.GetSingletonEntity());
+            }
+            game.Host.RunFrames(1210);
+            Assert.Equal(1, game.Host.ExitCode);
         }
     }
 }

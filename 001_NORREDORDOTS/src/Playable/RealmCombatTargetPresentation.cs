@@ -74,6 +74,13 @@ namespace NORREDOR.DOTS.Playable
                 Vector3.up * 0.35f, new Vector3(1.15f, 0.04f, 1.15f), coreMaterial);
         }
 
+        private void OnDestroy()
+        {
+            // The two materials were made at runtime, so they go with the presentation.
+            Destroy(bodyMaterial);
+            Destroy(coreMaterial);
+        }
+
         private void Update()
         {
             // A defeated target freezes its rings and core pulse where they stopped.

@@ -61,6 +61,8 @@ namespace NORREDOR.DOTS.Playable
             lid = chestLid;
             chestId = id;
             collectibleName = collectible;
+            // Awake may already have read the state under the default ID; read it under this one.
+            Awake();
         }
 
         public void ConfigurePlayer(Transform playerTransform)

@@ -135,8 +135,8 @@ namespace NORREDOR.DOTS.Realm
             {
                 TryReadPopulation();
                 framesWaitingForPopulation++;
-                // Waits about 1200 frames for a single RealmPopulationStats entity, then writes a
-                // failure file and exits with code 1.
+                // Waits about 1200 frames for a single RealmPopulationStats entity and a spawned
+                // population, then writes a failure file and exits with code 1.
                 if (entityCount == 0 && framesWaitingForPopulation > 1200)
                 {
                     WriteFailureAndQuit("MMO DOTS population was not ready after 1200 frames.");
@@ -157,6 +157,8 @@ namespace NORREDOR.DOTS.Realm
             if (sampleFrames == SampleFrameCount)
             {
                 WriteSuccessAndQuit();
+                // Sampling ends here, even where the quit request is ignored or deferred.
+                enabled = false;
             }
         }
 
@@ -180,7 +182,7 @@ namespace NORREDOR.DOTS.Realm
             Entity entity = query.GetSingletonEntity();
             RealmPopulationStats stats = query.GetSingleton<RealmPopulationStats>();
             // When the spawned population differs from the requested tier, the excess is destroyed
-            // and the stats are rewritten.
+            // and the stats are rewritten with what remains.
             if (stats.Total != tier)
             {
                 // Pending jobs may still touch these entities, so they must finish before any
@@ -192,15 +194,15 @@ namespace NORREDOR.DOTS.Realm
                 int projectiles = tier / 10;
                 int resources = tier / 10;
                 int agents = tier - projectiles - resources;
-                TrimPopulation<RealmAgent>(world.EntityManager, agents);
-                TrimPopulation<RealmProjectile>(world.EntityManager, projectiles);
-                TrimPopulation<RealmResourceNode>(world.EntityManager, resources);
+                agents = TrimPopulation<RealmAgent>(world.EntityManager, agents);
+                projectiles = TrimPopulation<RealmProjectile>(world.EntityManager, projectiles);
+                resources = TrimPopulation<RealmResourceNode>(world.EntityManager, resources);
                 stats = new RealmPopulationStats
                 {
                     Agents = agents,
                     Projectiles = projectiles,
                     ResourceNodes = resources,
-                    Total = tier
+                    Total = agents + projectiles + resources
                 };
                 world.EntityManager.SetComponentData(entity, stats);
             }
@@ -208,17 +210,19 @@ namespace NORREDOR.DOTS.Realm
             entityCount = stats.Total;
         }
 
-        static void TrimPopulation<T>(EntityManager entityManager, int desiredCount)
+        static int TrimPopulation<T>(EntityManager entityManager, int desiredCount)
             where T : unmanaged, IComponentData
         {
             using var query = entityManager.CreateEntityQuery(ComponentType.ReadOnly<T>());
             using NativeArray<Entity> entities = query.ToEntityArray(Allocator.Temp);
             // Keeps the first desiredCount entities in query order and destroys the rest; a
-            // desired count at or above the current count destroys nothing.
+            // desired count at or above the current count destroys nothing. Returns how many are
+            // kept.
             for (int i = desiredCount; i < entities.Length; i++)
             {
                 entityManager.DestroyEntity(entities[i]);
             }
+            return System.Math.Min(desiredCount, entities.Length);
         }
 
         void WriteSuccessAndQuit()

@@ -35,7 +35,7 @@ namespace NORREDOR.DOTS.Realm
             float targetBend = proximity * 0.48f;
             // Eases toward the target at rate 15 when bending further, 5 when settling back, so
             // grass flattens fast and recovers slowly.
-            patch.Bend = math.lerp(patch.Bend, targetBend, math.saturate(DeltaTime * (proximity > patch.Bend ? 15f : 5f)));
+            patch.Bend = math.lerp(patch.Bend, targetBend, math.saturate(DeltaTime * (targetBend > patch.Bend ? 15f : 5f)));
             // A player standing exactly on the patch gives a zero delta, so the push falls back to
             // +Z.
             float2 pushDirection = math.normalizesafe(delta, new float2(0f, 1f));
