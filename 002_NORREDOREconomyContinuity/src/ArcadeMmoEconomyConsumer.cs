@@ -123,8 +123,8 @@ namespace NORREDOR.Economy.Continuity
                 OutputUnits = 1,
                 ProjectionVersion = version,
                 SourceEntitlementId = entitlementId,
-                CorrelationId = receipts[ReceiptKey(entitlementId)].CorrelationId,
-                Lineage = new List<string> { entitlementId, receipts[ReceiptKey(entitlementId)].SourceEventHash },
+                CorrelationId = receipt.CorrelationId,
+                Lineage = new List<string> { entitlementId, receipt.SourceEventHash },
                 Status = "committed",
                 ReasonCode = "COMMITTED"
             };
