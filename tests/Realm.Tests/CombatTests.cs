@@ -17,7 +17,7 @@ namespace Realm.Tests
                 reference ?? Eye, Ahead, obstructed);
 
         private static LocalRealmCombatAuthority NewAuthority() =>
-            new LocalRealmCombatAuthority(TargetId, RealmCombatTuning.Mmo045ADefault);
+            new LocalRealmCombatAuthority(TargetId, RealmCombatTuning.Default);
 
         [Fact]
         public void FiveTwentyDamageHitsDefeatTheTargetAndLaterShotsAreRefused()
@@ -161,7 +161,7 @@ namespace Realm.Tests
         [InlineData("reset", 0d)]
         public void TuningValidationRefusesEachBadField(string field, double value)
         {
-            RealmCombatTuning tuning = RealmCombatTuning.Mmo045ADefault;
+            RealmCombatTuning tuning = RealmCombatTuning.Default;
             Assert.True(tuning.Validate(out string none));
             Assert.Null(none);
             switch (field)

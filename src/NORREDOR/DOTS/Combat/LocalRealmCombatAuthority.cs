@@ -17,7 +17,7 @@ namespace NORREDOR.DOTS.Combat
         public double TargetResetSeconds;
 
         /// <summary>Normal Realm combat budget: five accepted hits at twenty damage.</summary>
-        public static RealmCombatTuning Mmo045ADefault => new RealmCombatTuning
+        public static RealmCombatTuning Default => new RealmCombatTuning
         {
             TargetMaxHealth = 100,
             DamagePerHit = 20,

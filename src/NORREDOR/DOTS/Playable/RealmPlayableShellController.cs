@@ -167,7 +167,7 @@ namespace NORREDOR.DOTS.Playable
             smokeOutputPath = ReadArgument("-nanores-playable-smoke=");
             // An invalid tuning is replaced by the default tuning before any authority is built
             // from it.
-            if (!combatTuning.Validate(out string tuningError)) combatTuning = RealmCombatTuning.Mmo045ADefault;
+            if (!combatTuning.Validate(out string tuningError)) combatTuning = RealmCombatTuning.Default;
             cameraYaw = player != null ? player.eulerAngles.y : 0f;
             groundHeight = player != null ? player.position.y : 0f;
             // Starting the grounded time at now makes a jump right after load fall inside the
