@@ -172,10 +172,10 @@ namespace NORREDOR.DOTS.Combat
             if ((request.Origin - request.PlayerReferencePosition).sqrMagnitude >
                 tuning.OriginTolerance * tuning.OriginTolerance)
                 return Reject(RealmCombatDecisionCode.RejectedOrigin, request.Sequence);
-            // This is the squared length. The 0.98 to 1.02 band accepts a direction length of
-            // about 0.99 to 1.01.
-            float directionLength = request.Direction.sqrMagnitude;
-            if (directionLength < 0.98f || directionLength > 1.02f)
+            // The 0.98 to 1.02 band of the squared length accepts a direction length of about
+            // 0.99 to 1.01.
+            float directionLengthSquared = request.Direction.sqrMagnitude;
+            if (directionLengthSquared < 0.98f || directionLengthSquared > 1.02f)
                 return Reject(RealmCombatDecisionCode.RejectedDirection, request.Sequence);
             if (request.Obstructed) return Reject(RealmCombatDecisionCode.RejectedObstruction, request.Sequence);
 

@@ -108,10 +108,9 @@ namespace NORREDOR.DOTS.Realm
 
 		public static bool IsGrassAllowed(float x, float z)
 		{
-			// This holds the squared distance, compared against squared radii to avoid a square
-			// root.
-			float distance = x * x + z * z;
-			if (distance < 14f * 14f || distance > 72f * 72f)
+			// The squared distance is compared against squared radii to avoid a square root.
+			float distanceSquared = x * x + z * z;
+			if (distanceSquared < 14f * 14f || distanceSquared > 72f * 72f)
 			{
 				return false;
 			}
@@ -156,12 +155,12 @@ namespace NORREDOR.DOTS.Realm
 				return 0f;
 			}
 
-			float meadowSynthetic = math.sin(x * 0.17f + math.sin(z * 0.09f) * 1.7f) *
+			float meadowWave = math.sin(x * 0.17f + math.sin(z * 0.09f) * 1.7f) *
 				math.cos(z * 0.14f - math.sin(x * 0.07f));
-			float intentionalNaturalGap = math.sin((x + z) * 0.43f) * 0.16f;
+			float gapWave = math.sin((x + z) * 0.43f) * 0.16f;
 			// The result spans 0.62 ± 0.32 ± 0.16, which is 0.14 to 1.10 before saturate. Allowed
 			// points therefore always have density of at least 0.14.
-			return math.saturate(0.62f + meadowSynthetic * 0.32f + intentionalNaturalGap);
+			return math.saturate(0.62f + meadowWave * 0.32f + gapWave);
 		}
 	}
 
@@ -240,19 +239,19 @@ namespace NORREDOR.DOTS.Realm
 				state.EntityManager.Instantiate(prefab, entities);
 				state.EntityManager.DestroyEntity(prefab);
 
-				for (int candidate = 0; candidate < entities.Length; candidate++)
+				for (int index = 0; index < entities.Length; index++)
 				{
 					float3 position = FindGrassPosition(ref random);
 					float baseYaw = random.NextFloat(0f, math.PI * 2f);
 					float scale = random.NextFloat(0.65f, 1.35f);
 					state.EntityManager.SetComponentData(
-						entities[candidate],
+						entities[index],
 						LocalTransform.FromPositionRotationScale(
 							position,
 							quaternion.RotateY(baseYaw),
 							scale));
 					state.EntityManager.SetComponentData(
-						entities[candidate],
+						entities[index],
 						new RealmGrassPatch
 						{
 							BaseYaw = baseYaw,
