@@ -266,7 +266,7 @@ namespace NORREDOR.DOTS.Community
             int lootedGold = 8 + (int)(roll % 18u);
             // The cast relies on the first three enum values being the three carried kinds that
             // AddCarried accepts.
-            var kind = (RealmGatherableKind)(byte)((roll / 7u) % 3u);
+            var kind = (RealmGatherableKind)((roll / 7u) % 3u);
             int amount = 1 + (int)((roll / 17u) % 3u);
             gold += lootedGold;
             AddCarried(kind, amount);

@@ -249,7 +249,7 @@ namespace NORREDOR.DOTS.Playable
                 // The kind comes from casting i%3, so this relies on the enum's first three byte
                 // values being the three kinds. Amounts are 4 for stone, 3 for heartwood and 2
                 // otherwise.
-                RealmGatherableKind kind = (RealmGatherableKind)(byte)(i % 3);
+                RealmGatherableKind kind = (RealmGatherableKind)(i % 3);
                 int amount = kind == RealmGatherableKind.MountainStone ? 4 : (kind == RealmGatherableKind.Heartwood ? 3 : 2);
                 // The actor object, not the authority, tracks which node was taken. The Amount
                 // shown and sent is fixed here at creation.

@@ -779,7 +779,6 @@ namespace NORREDOR.DOTS.Playable
                 Revision = snapshot.Revision,
                 Defeated = snapshot.Defeated ? (byte)1 : (byte)0
             });
-            em = runtimeWorld.EntityManager;
             LocalTransform transform = em.GetComponentData<LocalTransform>(combatTargetEntity);
             // The punch scale peaks at 1.18 halfway through a 0.18 second punch; the longer 0.4
             // second defeat punch clamps to 1 and so holds the unscaled size until it drops below
@@ -789,14 +788,11 @@ namespace NORREDOR.DOTS.Playable
                 : 1f;
             // A defeated target shrinks to 0.35 while a live one is 2.2 times the punch factor.
             transform.Scale = snapshot.Defeated ? 0.35f : 2.2f * punch;
-            em = runtimeWorld.EntityManager;
             em.SetComponentData(combatTargetEntity, transform);
-            em = runtimeWorld.EntityManager;
             if (em.HasComponent<RealmCombatTargetBaseColor>(combatTargetEntity))
             {
                 float4 color = snapshot.Defeated ? new float4(0.22f, 0.05f, 0.14f, 1) :
                     targetFlashRemaining > 0f ? new float4(1, 1, 1, 1) : new float4(1, 0.72f, 0.08f, 1);
-                em = runtimeWorld.EntityManager;
                 em.SetComponentData(combatTargetEntity, new RealmCombatTargetBaseColor { Value = color });
             }
             if (targetPresentation != null)
@@ -824,8 +820,7 @@ namespace NORREDOR.DOTS.Playable
         private Vector3 ReadTargetPosition()
         {
             // Callers must first check that the target entity exists; this read does not.
-            var position = runtimeWorld.EntityManager.GetComponentData<LocalTransform>(combatTargetEntity).Position;
-            return new Vector3(position.x, position.y, position.z);
+            return runtimeWorld.EntityManager.GetComponentData<LocalTransform>(combatTargetEntity).Position;
         }
 
         private void ReadPopulationStats()
