@@ -24,7 +24,7 @@ namespace NORREDOR.DOTS.Playable
             anchor.gameObject.SetActive(true);
 
             RealmEnclaveAuthoring enclave = Inactive("Realm Enclave").AddComponent<RealmEnclaveAuthoring>();
-            enclave.Configure(18000, 96, new Mesh(), new Mesh(), NewMaterial(), NewMaterial());
+            enclave.Configure(RealmEnvironmentQuality.NativeGrassPatchCount, 96, new Mesh(), new Mesh(), NewMaterial(), NewMaterial());
             enclave.gameObject.SetActive(true);
 
             GameObject player = GameObject.CreatePrimitive(PrimitiveType.Capsule);

@@ -278,7 +278,7 @@ namespace NORREDOR.DOTS.Realm
                     Direction = direction,
                     Speed = random.NextFloat(1.5f, 5f)
                 });
-                state.EntityManager.SetComponentData(entities[index], new RealmSimulationTier { Value = 2 });
+                state.EntityManager.SetComponentData(entities[index], new RealmSimulationTier { Value = RealmSimulationTier.Far });
             }
 
             if (entities.Length > 0)
@@ -308,7 +308,7 @@ namespace NORREDOR.DOTS.Realm
                     state.EntityManager.SetComponentData(target, new RealmRenderLod
                     {
                         MaterialIndex = 3,
-                        Level = 0
+                        Level = (byte)RealmRenderLodLevel.Smooth
                     });
                     state.EntityManager.SetComponentData(target,
                         MaterialMeshInfo.FromRenderMeshArrayIndices(3, 0, 0));
@@ -418,7 +418,7 @@ namespace NORREDOR.DOTS.Realm
             state.EntityManager.SetComponentData(prototype, new RealmRenderLod
             {
                 MaterialIndex = materialIndex,
-                Level = 0
+                Level = (byte)RealmRenderLodLevel.Smooth
             });
             RenderMeshUtility.AddComponents(
                 prototype,

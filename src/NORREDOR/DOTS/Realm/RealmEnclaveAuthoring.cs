@@ -13,12 +13,12 @@ namespace NORREDOR.DOTS.Realm
 	public sealed class RealmEnclaveAuthoring : MonoBehaviour
 	{
 		[SerializeField] private uint seed = 46001;
-		[SerializeField, Min(256)] private int grassPatchCount = 18000;
-		[SerializeField, Min(256)] private int webGrassPatchCount = 6500;
+		[SerializeField, Min(256)] private int grassPatchCount = RealmEnvironmentQuality.NativeGrassPatchCount;
+		[SerializeField, Min(256)] private int webGrassPatchCount = RealmEnvironmentQuality.WebGrassPatchCount;
 		[SerializeField, Min(8)] private int batCount = 96;
 		[SerializeField, Min(0.5f)] private float grassInteractionRadius = 3.8f;
-		[SerializeField, Min(10f)] private float grassCullDistance = 125f;
-		[SerializeField, Min(10f)] private float webGrassCullDistance = 72f;
+		[SerializeField, Min(10f)] private float grassCullDistance = RealmEnvironmentQuality.NativeGrassCullDistance;
+		[SerializeField, Min(10f)] private float webGrassCullDistance = RealmEnvironmentQuality.WebGrassCullDistance;
 		[SerializeField] private Mesh grassMesh;
 		[SerializeField] private Mesh batMesh;
 		[SerializeField] private Material grassMaterial;
@@ -31,7 +31,7 @@ namespace NORREDOR.DOTS.Realm
 			Mesh caveBatMesh,
 			Material grassPatchMaterial,
 			Material caveBatMaterial,
-			int webGrassPatches = 6500)
+			int webGrassPatches = RealmEnvironmentQuality.WebGrassPatchCount)
 		{
 			// The grass count is clamped first because it is the upper bound for the web grass
 			// count on the next line.
