@@ -394,7 +394,7 @@ namespace NORREDOR.Economy.Continuity
             // Counted as a recovery when the previous pairing failed or the display asks for a
             // session refresh; this is captured before any state below is reset.
             bool recovery = PairingState == "pairing_failed"
-                            || CurrentDisplay?.State == "session_refresh_required";
+                            || CurrentDisplay?.State == ArcadeContinuityInventoryDisplay.StateSessionRefreshRequired;
             playerExperienceTelemetry.PairingStarted(DateTime.UtcNow, recovery);
             // The telemetry start above is recorded even when pairing is refused here.
             if (!isActiveAndEnabled || !IsAllowedPairingEndpoint(pairingEndpoint))
@@ -603,7 +603,8 @@ namespace NORREDOR.Economy.Continuity
             }
             // Amounts are accepted from 1 to 250 inclusive; for example 50 passes, while 0 and 251
             // are rejected here without any request.
-            if (units < 1 || units > 250)
+            if (units < ArcadePlatformCommodityUtilityContract.MinimumContributionUnits
+                || units > ArcadePlatformCommodityUtilityContract.MaximumContributionUnits)
             {
                 UtilityMessage = "Contribution amount is outside the local sprint limit.";
                 return;

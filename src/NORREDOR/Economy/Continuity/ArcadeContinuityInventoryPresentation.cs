@@ -15,7 +15,7 @@ namespace NORREDOR.Economy.Continuity{
             // Ticket errors are checked before the generic error branch so an expired or invalid
             // ticket asks for a reconnect instead of reporting the service as unavailable.
             if(errorCode == "INVENTORY_TICKET_EXPIRED" || errorCode == "INVENTORY_TICKET_INVALID") return new ArcadeContinuityInventoryDisplay{
-                State="session_refresh_required",
+                State=ArcadeContinuityInventoryDisplay.StateSessionRefreshRequired,
                 Title="Reconnect Arcade rewards",
                 Detail="Your read-only reward session expired. Reconnect to refresh the inventory view; no reward was lost.",
                 IsAvailable=false
@@ -23,7 +23,7 @@ namespace NORREDOR.Economy.Continuity{
             // Any other non-blank error code wins over the view, so a stale view is never shown
             // while an error is reported.
             if(!string.IsNullOrWhiteSpace(errorCode)) return new ArcadeContinuityInventoryDisplay{
-                State="temporarily_unavailable",
+                State=ArcadeContinuityInventoryDisplay.StateTemporarilyUnavailable,
                 Title="Arcade rewards temporarily unavailable",
                 Detail="Your account rewards remain safe. The inventory service could not be reached; try again shortly.",
                 IsAvailable=false

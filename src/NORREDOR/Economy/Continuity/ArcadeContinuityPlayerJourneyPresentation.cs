@@ -19,7 +19,7 @@ namespace NORREDOR.Economy.Continuity{
             int completed;string headline;string next;
             // Unknown stages land in the default branch and show zero completed steps out of four.
             switch(stage){
-                case "ready_to_contribute":
+                case StageReadyToContribute:
                     completed=2;
                     // The ready stage counts two steps either way; only the wording changes with
                     // whether contribution is enabled.
@@ -28,11 +28,11 @@ namespace NORREDOR.Economy.Continuity{
                     next=status!=null&&status.ContributionEnabled
                         ?"Find the rubble beacon and press C to contribute 50 Solar Plasma.":"Community contribution is not active yet; continue exploring while your inventory remains linked.";
                     break;
-                case "community_contribution_recorded":
+                case StageCommunityContributionRecorded:
                     completed=3;headline="Your contribution is shaping the Enclave";
                     next="Keep exploring, contribute again, or help another player join the effort.";
                     break;
-                case "community_goal_complete":
+                case StageCommunityGoalComplete:
                     completed=4;headline="The community passage is open";
                     next="Continue through the newly unlocked world progression.";
                     break;

@@ -62,11 +62,11 @@ namespace NORREDOR.Economy.Continuity
         public bool ContributionEnabled;
         public bool RealTokenMovement;
         public bool Ok = true;
-        public string ContractName = "teltavo.mmo.commodity-utility-status.v1";
-        public int ContractVersion = 1;
-        public string GoalId = "teltavo.enclave.rubble-clearance-power.v1";
-        public string AssetId = "teltavo.solar-plasma.raw-simulation.v1";
-        public long GoalTargetUnits = 1000;
+        public string ContractName = ArcadePlatformCommodityUtilityContract.StatusContractName;
+        public int ContractVersion = ArcadePlatformCommodityUtilityContract.ContractVersion;
+        public string GoalId = ArcadePlatformCommodityUtilityContract.GoalId;
+        public string AssetId = ArcadePlatformCommodityUtilityContract.AssetId;
+        public long GoalTargetUnits = ArcadePlatformCommodityUtilityContract.GoalTargetUnits;
         public bool SimulationOnly = true;
     }
 
@@ -90,8 +90,8 @@ namespace NORREDOR.Economy.Continuity
         public bool ContributionEnabled;
         public bool RealTokenMovement;
         public bool Ok = true;
-        public string ContractName = "teltavo.mmo.player-journey-status.v1";
-        public int ContractVersion = 1;
+        public string ContractName = ArcadePlatformPlayerJourneyContract.ContractName;
+        public int ContractVersion = ArcadePlatformPlayerJourneyContract.ContractVersion;
         public bool Recoverable = true;
         public bool SimulationOnly = true;
     }
