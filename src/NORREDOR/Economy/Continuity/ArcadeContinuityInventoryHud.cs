@@ -22,6 +22,11 @@ namespace NORREDOR.Economy.Continuity
 
         private void Awake() { client = GetComponent<ArcadeContinuityInventoryClient>(); }
 
+        // The journey error code wins; a null or whitespace one falls back to the client's last
+        // error. The panel, R and C all build the journey with this value.
+        private string JourneyErrorCode =>
+            string.IsNullOrWhiteSpace(client.PlayerJourneyErrorCode) ? client.LastErrorCode : client.PlayerJourneyErrorCode;
+
         private void Update()
         {
             if (Input.GetKeyDown(KeyCode.I)) { visible = !visible; }
@@ -32,8 +37,7 @@ namespace NORREDOR.Economy.Continuity
                     client.PlayerJourneyStatus,
                     client.CurrentDisplay,
                     client.PairingState,
-                    string.IsNullOrWhiteSpace(client.PlayerJourneyErrorCode)
-                        ? client.LastErrorCode : client.PlayerJourneyErrorCode);
+                    JourneyErrorCode);
                 // R starts pairing only when the journey reports a reconnect is needed; otherwise
                 // the key does nothing.
                 if (recovery.NeedsReconnect) { client.BeginAccountPairing(); }
@@ -44,8 +48,7 @@ namespace NORREDOR.Economy.Continuity
                     client.PlayerJourneyStatus,
                     client.CurrentDisplay,
                     client.PairingState,
-                    string.IsNullOrWhiteSpace(client.PlayerJourneyErrorCode)
-                        ? client.LastErrorCode : client.PlayerJourneyErrorCode);
+                    JourneyErrorCode);
                 // The fixed 50 units match the "PRESS C TO CONTRIBUTE 50" hint. The key works
                 // whenever CanContribute is true, even when that hint is hidden.
                 if (journey.CanContribute) { client.ContributeSolarPlasma(50L); }
@@ -60,9 +63,8 @@ namespace NORREDOR.Economy.Continuity
             // Before the client has a display, a model built from nulls stands in so the panel
             // still draws.
             var display = client.CurrentDisplay ?? ArcadeContinuityInventoryPresentation.Build(null, null);
-            // The journey error code wins; a null or whitespace one falls back to the client's
-            // last error. Header, cohort and session signal all read this one value.
-            string errorForJourney = string.IsNullOrWhiteSpace(client.PlayerJourneyErrorCode) ? client.LastErrorCode : client.PlayerJourneyErrorCode;
+            // Header, cohort and session signal all read this one value.
+            string errorForJourney = JourneyErrorCode;
             var journey = ArcadeContinuityPlayerJourneyPresentation.Build(
                 client.PlayerJourneyStatus, display, client.PairingState, errorForJourney);
             var cohort = ArcadeContinuityClosedCohortPresentation.Build(
