@@ -19,10 +19,10 @@ namespace NORREDOR.DOTS.Realm
         {
             // Thresholds must be squared, matching this squared distance. Tier updates even on
             // skipped ticks.
-            var distanceToView = math.lengthsq(transform.Position - ViewReferencePosition);
-            tier.Value = distanceToView <= NearDistanceSq
+            var distanceToViewSq = math.lengthsq(transform.Position - ViewReferencePosition);
+            tier.Value = distanceToViewSq <= NearDistanceSq
                 ? RealmSimulationTier.Near
-                : distanceToView <= MidDistanceSq
+                : distanceToViewSq <= MidDistanceSq
                     ? RealmSimulationTier.Mid
                     : RealmSimulationTier.Far;
 
