@@ -180,12 +180,12 @@ namespace NORREDOR.Economy.Continuity
 
             // The footer is laid out upward from the bottom edge. The extra 45 added for check-in
             // therefore opens room above the session rows without moving them.
-            float checkInHeadlineY = panel.yMax - 25f;
-            float experienceHeadlineY = checkInHeadlineY - 19f;
-            float experienceDetailY = experienceHeadlineY - 15f;
+            float footerY = panel.yMax - 25f;
+            float experienceDetailY = footerY - 19f;
+            float experienceHeadlineY = experienceDetailY - 15f;
             if (checkIn.ShowInHud)
             {
-                float feedbackDetailY = experienceDetailY - 31f;
+                float feedbackDetailY = experienceHeadlineY - 31f;
                 float feedbackHeadlineY = feedbackDetailY - 16f;
                 GUI.color = checkIn.FeedbackReady
                     ? new Color(0.24f, 0.86f, 0.58f, 1f)
@@ -197,12 +197,12 @@ namespace NORREDOR.Economy.Continuity
                 GUI.Label(new Rect(panel.x + 20f, feedbackDetailY, panel.width - 40f, 29f), checkIn.PlayerMessage, detailStyle);
             }
 
-            GUI.Label(new Rect(panel.x + 20f, experienceDetailY, panel.width - 40f, 16f), experienceSignal.StatusLabel, eyebrowStyle);
-            GUI.Label(new Rect(panel.x + 20f, experienceHeadlineY, panel.width - 40f, 18f), experienceSignal.Detail, detailStyle);
+            GUI.Label(new Rect(panel.x + 20f, experienceHeadlineY, panel.width - 40f, 16f), experienceSignal.StatusLabel, eyebrowStyle);
+            GUI.Label(new Rect(panel.x + 20f, experienceDetailY, panel.width - 40f, 18f), experienceSignal.Detail, detailStyle);
 
             string sourceLabel = display.IsRealTokenBacked ? "ACCOUNT-BACKED COMMODITY" : display.IsSimulationOnly ? "SIMULATION INVENTORY" : "ACCOUNT INVENTORY";
             string actionLabel = client.UtilityStatus?.ContributionEnabled == true ? "COMMUNITY ACTION READY" : "VALUE ACTIONS BACKEND-GATED";
-            GUI.Label(new Rect(panel.x + 20f, checkInHeadlineY, panel.width - 40f, 18f), profileLabel + "  |  " + sourceLabel + "  |  " + actionLabel + "  |  I TO HIDE", eyebrowStyle);
+            GUI.Label(new Rect(panel.x + 20f, footerY, panel.width - 40f, 18f), profileLabel + "  |  " + sourceLabel + "  |  " + actionLabel + "  |  I TO HIDE", eyebrowStyle);
         }
 
         private void EnsureStyles()
