@@ -394,9 +394,9 @@ namespace NORREDOR.DOTS.Playable
                 // air both are replaced by the weaker air control rate.
                 float rate = targetVelocity.sqrMagnitude > movementVelocity.sqrMagnitude ?
                     acceleration : deceleration;
-                float groundedRate = isGrounded ? rate : airControlAcceleration;
+                float appliedRate = isGrounded ? rate : airControlAcceleration;
                 movementVelocity = Vector3.MoveTowards(movementVelocity, targetVelocity,
-                    groundedRate * deltaTime);
+                    appliedRate * deltaTime);
             }
 
             // Falling uses a stronger gravity scale than rising, giving a shorter descent than
@@ -894,7 +894,7 @@ namespace NORREDOR.DOTS.Playable
             GUILayout.Space(8f);
             GUILayout.Label("ADS-003 Solar Plasma projection: " + snapshot.RawSolarPlasma);
             GUILayout.Label("Applied Arcade receipts: " + snapshot.AppliedAwards + " | Canonical: NO");
-            bool enabled = GUI.enabled;
+            bool previousGuiEnabled = GUI.enabled;
             // The import button is disabled after a matching import, and the previous GUI enabled
             // state is restored right after.
             GUI.enabled = !arcadeHandoffApplied;
@@ -903,7 +903,7 @@ namespace NORREDOR.DOTS.Playable
             {
                 ApplyLocalArcadeHandoff();
             }
-            GUI.enabled = enabled;
+            GUI.enabled = previousGuiEnabled;
             GUILayout.Space(8f);
             GUILayout.Label("Move: WASD / left stick | Sprint: Shift / left-stick click");
             GUILayout.Label("Jump: Space / gamepad A or Cross | Slide while sprinting: C, Left Ctrl / B or Circle");
