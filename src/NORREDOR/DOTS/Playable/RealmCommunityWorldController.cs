@@ -165,8 +165,7 @@ namespace NORREDOR.DOTS.Playable
             propertyBlock = new MaterialPropertyBlock();
             // The authority must exist before CreateEnemies, which registers every enemy with it.
             authority = new LocalRealmCommunityAuthority(RealmCommunityGoalConfig.RubbleClearance);
-            GameObject rootObject = new GameObject("Community Restoration Runtime");
-            worldRoot = rootObject.transform;
+            worldRoot = new GameObject("Community Restoration Runtime").transform;
             CreateMaterials();
             CreateEnemies();
             CreateGatherables();
@@ -254,8 +253,7 @@ namespace NORREDOR.DOTS.Playable
                 // The actor object, not the authority, tracks which node was taken. The Amount
                 // shown and sent is fixed here at creation.
                 GatherableActor actor = new GatherableActor { Id = (uint)(500 + i), Kind = kind, Amount = amount };
-                GameObject root = new GameObject("Gatherable " + actor.Id + " " + GatherableName(kind));
-                actor.Root = root.transform;
+                actor.Root = new GameObject("Gatherable " + actor.Id + " " + GatherableName(kind)).transform;
                 actor.Root.SetParent(worldRoot, false);
                 actor.Root.position = points[i];
                 Material material = GatherableMaterial(kind);
@@ -284,8 +282,7 @@ namespace NORREDOR.DOTS.Playable
             root.transform.SetParent(worldRoot, false);
             root.transform.position = RealmCommunityWorldLayout.ContributionPoint;
             CreatePart(PrimitiveType.Cylinder, "Contribution Platform", root.transform, Vector3.zero, new Vector3(4.2f, 0.16f, 4.2f), stoneMaterial);
-            Renderer beacon = CreatePart(PrimitiveType.Cylinder, "Contribution Beacon", root.transform, Vector3.up * 1.75f, new Vector3(0.28f, 1.7f, 0.28f), beaconMaterial);
-            contributionBeacon = beacon.transform;
+            contributionBeacon = CreatePart(PrimitiveType.Cylinder, "Contribution Beacon", root.transform, Vector3.up * 1.75f, new Vector3(0.28f, 1.7f, 0.28f), beaconMaterial).transform;
         }
 
         private void CreateVillagePreview()
