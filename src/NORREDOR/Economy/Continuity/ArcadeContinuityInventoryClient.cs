@@ -10,7 +10,7 @@ namespace NORREDOR.Economy.Continuity
     {
         [SerializeField] private ArcadeContinuityConnectionProfile connectionProfile;
 
-        private const string PublicOrigin = "arcade.example";
+        private const string PublicHost = "arcade.example";
         private const string PublicInventoryEndpoint = "https://arcade.example/api/mmo/v1/inventory";
         private const string PublicPairingEndpoint = "https://arcade.example/api/mmo/v1/pairings";
         private const string PublicUtilityStatusEndpoint = "https://arcade.example/api/mmo/v1/utility-status";
@@ -1034,7 +1034,7 @@ namespace NORREDOR.Economy.Continuity
         {
             if (!Uri.TryCreate(endpoint, UriKind.Absolute, out var uri)
                 || uri.Scheme != Uri.UriSchemeHttps
-                || !string.Equals(uri.Host, PublicOrigin, StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(uri.Host, PublicHost, StringComparison.OrdinalIgnoreCase)
                 || !uri.IsDefaultPort
                 || !string.IsNullOrEmpty(uri.UserInfo)) return false;
             string expectedPath = path.TrimEnd('/');
